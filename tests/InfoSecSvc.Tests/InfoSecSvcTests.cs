@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -79,17 +80,18 @@ namespace InfoSecSvc.Tests
             Directory.CreateDirectory(dir);
             var keypairs = "/etc/mono/certstore/keypairs";
             var keysBefore = Directory.Exists(keypairs) ? Directory.GetFiles(keypairs) : new string[0];
-            var added = new string[0];
+            var added = new List<string>();
             try
             {
                 var name = Environment.MachineName;
-                added = new[] { AddCertificate(dir, "/O=T/CN=not-" + name, false), AddCertificate(dir, "/CN=" + name, false) };
+                AddCertificate(added, dir, "/O=T/CN=not-" + name, false);
+                AddCertificate(added, dir, "/CN=" + name, false);
                 var svc = new TestSvc();
                 svc.Start();
                 Assert.True(svc.Timer.Enabled);
                 svc.Stop();
 
-                added = added.Append(AddCertificate(dir, "/O=T/CN=" + name, true)).ToArray();
+                AddCertificate(added, dir, "/O=T/CN=" + name, true);
                 var ex = Assert.Throws<CryptographicException>(() => new TestSvc().Start());
                 Assert.Contains("Keyset does not exist", ex.Message);
             }
@@ -113,7 +115,7 @@ namespace InfoSecSvc.Tests
             }
         }
 
-        static string AddCertificate(string dir, string subject, bool withKey)
+        static void AddCertificate(List<string> added, string dir, string subject, bool withKey)
         {
             var pem = Path.Combine(dir, "c.pem");
             var key = Path.Combine(dir, "k.pem");
@@ -121,13 +123,13 @@ namespace InfoSecSvc.Tests
             var pfx = Path.Combine(dir, "c.pfx");
             Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 1 -subj {subject} -keyout {key} -out {pem}");
             Run("openssl", $"x509 -in {pem} -outform DER -out {cer}");
+            added.Add(new X509Certificate2(cer).Thumbprint);
             Run("certmgr", $"-add -c -m My {cer}");
             if (withKey)
             {
                 Run("openssl", $"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in {pem} -inkey {key} -out {pfx} -passout pass:p");
                 Run("certmgr", $"-importKey -c -m -p p My {pfx}");
             }
-            return new X509Certificate2(cer).Thumbprint;
         }
 
         static void Run(string file, string args)
