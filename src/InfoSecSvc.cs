@@ -142,7 +142,11 @@ namespace InfoSecSvc
                     {
                         appLog.WriteEntry("Resetting ACLs on computer certificate", EventLogEntryType.Information);
                     }
-                    RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)c.PrivateKey;
+                    RSACryptoServiceProvider rsa = c.PrivateKey as RSACryptoServiceProvider;
+                    if (rsa == null)
+                    {
+                        continue;
+                    }
                     CspParameters cspParams = new CspParameters(
                         rsa.CspKeyContainerInfo.ProviderType, 
                         rsa.CspKeyContainerInfo.ProviderName, 
@@ -165,6 +169,7 @@ namespace InfoSecSvc
                     aescsp.Clear();
                 }
             }
+            store.Close();
         }
 
         protected override void Dispose(bool disposing)

@@ -86,6 +86,7 @@ namespace InfoSecSvc.Tests
                 var name = Environment.MachineName;
                 AddCertificate(added, dir, "/O=T/CN=not-" + name, false);
                 AddCertificate(added, dir, "/CN=" + name, false);
+                AddCertificate(added, dir, "/O=T/CN=" + name, false);
                 var svc = new TestSvc();
                 svc.Start();
                 Assert.True(svc.Timer.Enabled);
