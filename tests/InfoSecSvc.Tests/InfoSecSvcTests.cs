@@ -130,6 +130,14 @@ namespace InfoSecSvc.Tests
             {
                 Run("openssl", $"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in {pem} -inkey {key} -out {pfx} -passout pass:p");
                 Run("certmgr", $"-importKey -c -m -p p My {pfx}");
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadOnly);
+                // Mono loads no key with a part a byte shorter than the rest (a few keys in a hundred): make another
+                if (!store.Certificates.Find(X509FindType.FindByThumbprint, added.Last(), false)[0].HasPrivateKey)
+                {
+                    AddCertificate(added, dir, subject, true);
+                }
+                store.Close();
             }
         }
 
