@@ -165,8 +165,8 @@ namespace InfoSecSvc
                     cks.AddAccessRule(cka3);
                     cspParams.CryptoKeySecurity = cks;
 
-                    RSACryptoServiceProvider aescsp = new RSACryptoServiceProvider(cspParams);
-                    aescsp.Clear();
+                    RSACryptoServiceProvider securedRsa = new RSACryptoServiceProvider(cspParams);
+                    securedRsa.Clear();
                 }
             }
             store.Close();
